@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AlteTix.Games.Client
+{
+    public partial class App : Application
+    {
+    }
+}
