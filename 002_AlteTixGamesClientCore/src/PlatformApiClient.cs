@@ -29,7 +29,7 @@ public sealed class PlatformApiClient
 
     /// <summary>
     ///     Checks whether the server answers and reports an understood protocol version. Never throws on an unreachable
-    ///     server: a dead address or a timed-out request is reported as <see cref="ServerHealth.Unreachable"/>.
+    ///     server: a dead address or a timed-out request is reported as <see cref="ServerHealth.Unhealthy"/>.
     /// </summary>
     public async Task<ServerHealth> GetHealthAsync( CancellationToken cancellationToken = default )
     {
@@ -45,12 +45,12 @@ public sealed class PlatformApiClient
         catch( HttpRequestException )
         {
             // Connection refused, DNS failure, TLS trouble... — exactly the "can't reach it" case.
-            return ServerHealth.Unreachable;
+            return ServerHealth.Unhealthy;
         }
         catch( TaskCanceledException ) when( !cancellationToken.IsCancellationRequested )
         {
             // The handler's timeout killed the request; the caller's own cancellation still propagates.
-            return ServerHealth.Unreachable;
+            return ServerHealth.Unhealthy;
         }
     }
 

@@ -332,7 +332,7 @@ public sealed class GameInstaller
                 hashes[relative] = await BlobDownloader.HashFileAsync(file, cancellationToken);
             }
 
-            progress?.Report(new InstallProgress(InstallPhase.Verifying, 0, 0, ++done, paths.Count));
+            progress?.Report(new InstallProgress(InstallPhase.Checking, 0, 0, ++done, paths.Count));
         }
 
         return hashes;

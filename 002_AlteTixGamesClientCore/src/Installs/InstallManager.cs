@@ -111,7 +111,7 @@ public sealed class InstallManager
             var installed = _states.Load(item.GameId);
             if (installed is null)
             {
-                info.Status = item.CurrentReleaseId is null ? GameInstallStatus.NotSupported : GameInstallStatus.NotInstalled;
+                info.Status = item.CurrentReleaseId is null ? GameInstallStatus.NotReleased : GameInstallStatus.NotInstalled;
             }
             else
             {
@@ -193,7 +193,7 @@ public sealed class InstallManager
             info.InstalledVersion = null;
             info.InstallFolder = null;
             info.WasInstalledBefore = false;
-            info.Status = info.AvailableReleaseId is null ? GameInstallStatus.NotSupported : GameInstallStatus.NotInstalled;
+            info.Status = info.AvailableReleaseId is null ? GameInstallStatus.NotReleased : GameInstallStatus.NotInstalled;
         }
         return error;
     }
@@ -400,7 +400,7 @@ public sealed class InstallManager
         info.Error = null;
         info.Status = info.AvailableReleaseId is { } release && release != installed.ReleaseId
             ? GameInstallStatus.UpdateAvailable
-            : GameInstallStatus.UpToDate;
+            : GameInstallStatus.Installed;
     }
 
     private void SaveQueue()

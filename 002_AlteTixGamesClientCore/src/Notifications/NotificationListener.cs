@@ -88,7 +88,7 @@ public sealed class NotificationListener : IAsyncDisposable
 
             // A closed connection is no longer retried automatically, so keep trying until
             // StopAsync is called.
-            connection.Closed += _ =>
+            connection.Closed += error =>
             {
                 if (!stop.IsCancellationRequested)
                 {

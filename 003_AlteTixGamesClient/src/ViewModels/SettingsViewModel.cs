@@ -82,7 +82,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         ServerStatus = health switch
         {
             Contracts.ServerHealth.Healthy => "Online",
-            Contracts.ServerHealth.NoInternet => "Offline – check your internet connection",
+            Contracts.ServerHealth.Unhealthy => "Offline – check your internet connection",
             _ => health.ToString(),
         };
     }
