@@ -36,6 +36,10 @@ public class InstallRulesTests
         var changedByte = signed with { ManifestJson = signed.ManifestJson.Replace("\"2.0\"", "\"2.1\"") };
         Assert.Contains("not signed", trust.Verify(changedByte, 7).Refusal);
         Assert.Contains("not signed", trust.Verify(Sign(good, otherKey), 7).Refusal);
+        Assert.Contains("not signed", trust.Verify(signed with { Signature = "not base64!" }, 7).Refusal);
+        Assert.Contains("not signed", new ManifestTrust("not a key").Verify(signed, 7).Refusal);
+        var unreadable = Sign(good, key) with { ManifestJson = "{\"formatVersion\": 1}" };
+        Assert.Contains("could not be read", trust.Verify(unreadable with { Signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(unreadable.ManifestJson), HashAlgorithmName.SHA256)) }, 7).Refusal);
         Assert.Contains("different game", trust.Verify(signed, 8).Refusal);
         Assert.Contains("unsafe file path", trust.Verify(Sign(Manifest(new("game.sh", HashA, 1), new("../evil", HashB, 1)), key), 7).Refusal);
         Assert.Contains("invalid file", trust.Verify(Sign(Manifest(new ManifestFile("game.sh", HashA.ToUpperInvariant(), 1)), key), 7).Refusal);
