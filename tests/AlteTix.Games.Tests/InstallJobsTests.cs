@@ -94,21 +94,24 @@ public class InstallJobsTests
         client.Installs.Pause(info);
         await client.Installs.WhenIdleAsync(Idle);
         Assert.Equal(GameInstallStatus.Paused, info.Status);
+        var kept = new FileInfo(Directory.GetFiles(Path.Combine(client.Folder, "downloads"), "*.partial", SearchOption.AllDirectories).Single()).Length;
 
         var restarted = client.NewInstallManager();
         var again = restarted.Get(3, item.Slug, item.Title);
         restarted.Start();
         Assert.Equal(GameInstallStatus.Paused, again.Status);
         CapSpeed(client, 0);
-        long fetched = 0;
+        var counted = new ConcurrentQueue<long>();
         again.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(again.BytesDone) && again.Status == GameInstallStatus.Downloading)
-                fetched = Math.Max(fetched, again.BytesDone);
+                counted.Enqueue(again.BytesDone);
         };
         restarted.Resume(again);
         await TestClient.WaitUntilAsync(() => again.Status == GameInstallStatus.Installed);
-        Assert.InRange(fetched, 1, total - 200_000);
+        // The kept bytes count from the start and are never fetched again, and the bar ends at the total.
+        Assert.All(counted.SkipWhile(b => b < kept), b => Assert.InRange(b, kept, total));
+        Assert.Equal(total, counted.Max());
         Assert.Equal(3_000_000, new FileInfo(Path.Combine(client.LibraryFolder, "pixel-garden", "world.bin")).Length);
     }
 
@@ -185,7 +188,6 @@ public class InstallJobsTests
         await using var client = await TestClient.StartAsync();
         Assert.Equal("The game is not installed.", await client.Installs.PlayAsync(client.Installs.Get(3, "pixel-garden", "Pixel Garden")));
         var info = await InstallAsync(client, client.Installs, 1);
-        File.SetUnixFileMode(InstalledFile(client, "game.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var exited = new TaskCompletionSource<GameExitedEventArgs>();
         client.Installs.GameExited += (_, e) => exited.TrySetResult(e);
 

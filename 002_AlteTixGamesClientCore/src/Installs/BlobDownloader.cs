@@ -52,6 +52,14 @@ public sealed class BlobDownloader
         string partial = target + ".partial";
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
+        // Bytes an earlier run left in a usable partial file are counted once, so progress after a
+        // resume starts where it stopped; a retry that drops them takes them back as below.
+        long kept = File.Exists(partial) ? new FileInfo(partial).Length : 0;
+        if (kept > 0 && kept <= blob.Size)
+        {
+            onBytes(kept);
+        }
+
         // With MaxAttempts of 4, waits between attempts are 1, 2 and 4 seconds; the fourth failure
         // is passed on.
         for (int attempt = 1; ; attempt++)

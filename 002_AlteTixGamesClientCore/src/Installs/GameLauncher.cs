@@ -75,6 +75,13 @@ public sealed class GameLauncher
         startInfo.Environment["ALTETIX_LAUNCH_TOKEN"] = launch.LaunchToken;
         startInfo.Environment["ALTETIX_GAME_ID"] = game.GameId.ToString();
 
+        // Files arrive through the manifest without a mode, so outside Windows the start program
+        // is made runnable for its owner before it starts.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
+        }
+
         IGameProcess process;
         try
         {
