@@ -74,11 +74,15 @@ public class NavigationView : DockPanel
 
     public void SetServiceProvider(IServiceProvider serviceProvider) => services = serviceProvider;
 
-    /// <summary>Shows the page of <paramref name="pageType"/>; false when it could not be made.</summary>
-    public bool Navigate(Type pageType, object? parameter)
+    /// <summary>
+    /// Shows the page of <paramref name="pageType"/>, with <paramref name="dataContext"/> as its data
+    /// context when one is given; false when it could not be made.
+    /// </summary>
+    public bool Navigate(Type pageType, object? dataContext = null)
     {
         var page = services?.GetService(pageType) ?? Activator.CreateInstance(pageType);
-        return page is not null && frame.Navigate(page, parameter);
+        if (dataContext is not null && page is FrameworkElement element) element.DataContext = dataContext;
+        return page is not null && frame.Navigate(page);
     }
 
     private void OnMenuItemsChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -26,10 +26,13 @@ public sealed class WpfNavigator : IClientNavigator
 
     public void ShowLibrary() => _view?.Navigate(typeof(LibraryPage), null);
 
-    /// <summary>The page does not load by itself, so the view model is told which game to show.</summary>
+    /// <summary>
+    /// The page does not load by itself, so the view model is told which game to show; the page
+    /// keeps its own data context.
+    /// </summary>
     public void ShowGameDetails(string slug)
     {
-        _view?.Navigate(typeof(GameDetailsPage), slug);
+        _view?.Navigate(typeof(GameDetailsPage), null);
         _ = _services.GetRequiredService<GameDetailsViewModel>().LoadAsync(slug);
     }
 

@@ -43,6 +43,14 @@ public sealed partial class SignInViewModel : ObservableObject
             var result = await _session.SignInAsync(Email.Trim(), Password, IsTwoFactorRequired ? TwoFactorCode.Trim() : null);
             Message = result.Message;
             IsTwoFactorRequired |= result.Status == SignInStatus.TwoFactorRequired;
+            if (result.Succeeded)
+            {
+                // The form outlives the sign-in, so nothing of it is kept for the next player.
+                Password = string.Empty;
+                TwoFactorCode = string.Empty;
+                IsTwoFactorRequired = false;
+                Message = null;
+            }
         }
         finally
         {

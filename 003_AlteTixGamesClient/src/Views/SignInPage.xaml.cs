@@ -17,8 +17,13 @@ public partial class SignInPage : Page
         DataContext = viewModel;
         InitializeComponent();
         // Focus waits for Loaded because the box cannot take focus before the page is in the
-        // visual tree.
-        Loaded += (_, _) => EmailBox.Focus();
+        // visual tree. The page is shown again after each sign-out, so it starts with an empty
+        // password then.
+        Loaded += (_, _) =>
+        {
+            PasswordBox.Clear();
+            EmailBox.Focus();
+        };
     }
 
     // A PasswordBox cannot be bound, so its text reaches the view model here.
