@@ -107,6 +107,27 @@ public class ClientJobsTests
         await details.LoadAsync("iron-tides");
         Assert.Equal(GameInstallStatus.NotReleased, details.Install!.Status);
         Assert.Equal("Coming soon", details.Install.StatusText);
+
+        // An older load that ends last, whether it waited for the details or the cover, leaves the newer game's page alone.
+        var heldDetails = new HoldingHandler("/starfall");
+        var page = new GameDetailsViewModel(client.ApiOn(client.Server.Address, inner: heldDetails), client.Images, client.Navigator, client.Installs);
+        var stale = page.LoadAsync("starfall");
+        await heldDetails.Reached;
+        await page.LoadAsync("pixel-garden");
+        heldDetails.Release();
+        await stale;
+        Assert.Equal("Pixel Garden", page.Title);
+        Assert.Equal(3, page.Install!.GameId);
+
+        var heldCover = new HoldingHandler("/starfall-cover.png");
+        var images = new ImageCache(new HttpClient(heldCover) { BaseAddress = client.Server.Address }, Path.Combine(client.Folder, "held"));
+        page = new GameDetailsViewModel(client.Api, images, client.Navigator, client.Installs);
+        stale = page.LoadAsync("starfall");
+        await heldCover.Reached;
+        await page.LoadAsync("pixel-garden");
+        heldCover.Release();
+        await stale;
+        Assert.Equal(await images.GetAsync("/media/pixel-garden-cover.png"), page.CoverPath);
     }
 
     [Fact]

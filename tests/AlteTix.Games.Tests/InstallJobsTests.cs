@@ -50,7 +50,10 @@ public class InstallJobsTests
         var info = client.Installs.Get(1, "starfall", "Starfall Odyssey");
         info.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(info.Status)) statuses.Enqueue(info.Status); };
 
+        // A handler that throws must not stop the queue: the next install still runs.
+        client.Installs.InstallCompleted += (_, _) => throw new InvalidOperationException("A handler failed.");
         await InstallAsync(client, client.Installs, 1);
+        Assert.Equal(GameInstallStatus.Installed, (await InstallAsync(client, client.Installs, 3)).Status);
 
         Assert.Equal([GameInstallStatus.Queued, GameInstallStatus.Downloading, GameInstallStatus.Installing, GameInstallStatus.Installed],
             statuses.Distinct());
@@ -191,7 +194,8 @@ public class InstallJobsTests
         var exited = new TaskCompletionSource<GameExitedEventArgs>();
         client.Installs.GameExited += (_, e) => exited.TrySetResult(e);
 
-        Assert.Null(await client.Installs.PlayAsync(info));
+        // A double click opens one game: the second click comes while the first waits for the server.
+        Assert.Equal(new[] { null, "The game is already running." }, await Task.WhenAll(client.Installs.PlayAsync(info), client.Installs.PlayAsync(info)));
         Assert.Equal(GameInstallStatus.Running, info.Status);
         Assert.Equal("The game is already running.", await client.Installs.PlayAsync(info));
 

@@ -6,7 +6,7 @@ using AlteTix.Games.Contracts;
 
 namespace AlteTix.Games.Tests;
 
-/// <summary>The rules every install rests on: manifest trust, the install plan and safe paths.</summary>
+/// <summary>The rules every install rests on: manifest trust, the install plan, safe paths and the progress line.</summary>
 public class InstallRulesTests
 {
     private static readonly string HashA = new('a', 64), HashB = new('b', 64), HashC = new('c', 64);
@@ -84,5 +84,21 @@ public class InstallRulesTests
         Assert.Single(plan.BlobsToDownload);
         Assert.Equal(11, plan.BytesToDownload);
         Assert.Equal(1, plan.UnchangedFiles);
+    }
+
+    [Fact]
+    public void Progress_text_follows_a_change_of_status_alone()
+    {
+        var info = new GameInstallInfo(1, "starfall", "Starfall Odyssey")
+        {
+            Status = GameInstallStatus.Downloading, BytesTotal = 4096, BytesDone = 1024, BytesPerSecond = 512,
+        };
+        Assert.EndsWith("/s · 6 s left", info.ProgressText);
+        var raised = new List<string?>();
+        info.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        info.Status = GameInstallStatus.Paused;
+        Assert.Contains(nameof(info.ProgressText), raised);
+        Assert.DoesNotContain("left", info.ProgressText);
     }
 }

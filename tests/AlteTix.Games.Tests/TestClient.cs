@@ -51,8 +51,8 @@ public sealed class TestClient : IAsyncDisposable
     public AuthSession NewSession(ITokenStore? tokens = null)
         => new(new HttpClient { BaseAddress = Server.Address, Timeout = TimeSpan.FromSeconds(15) }, tokens ?? Tokens, TimeProvider.System);
 
-    public PlatformApiClient ApiOn(Uri address, AuthSession? session = null)
-        => new(new HttpClient(new AuthenticatedHttpHandler(session ?? Session) { InnerHandler = new HttpClientHandler() })
+    public PlatformApiClient ApiOn(Uri address, AuthSession? session = null, HttpMessageHandler? inner = null)
+        => new(new HttpClient(new AuthenticatedHttpHandler(session ?? Session) { InnerHandler = inner ?? new HttpClientHandler() })
         {
             BaseAddress = address,
             Timeout = TimeSpan.FromSeconds(15),
@@ -122,5 +122,27 @@ public sealed class TestNavigator : IClientNavigator
     {
         Confirmations.Add(message);
         return Task.FromResult(ConfirmAnswer);
+    }
+}
+
+/// <summary>Holds every request whose path ends with the given text until <see cref="Release"/>, so a test chooses which answer comes last.</summary>
+public sealed class HoldingHandler(string pathEnd) : DelegatingHandler(new HttpClientHandler())
+{
+    private readonly TaskCompletionSource _reached = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource _released = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>Completes when the first held request arrives.</summary>
+    public Task Reached => _reached.Task;
+
+    public void Release() => _released.TrySetResult();
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        if (request.RequestUri!.AbsolutePath.EndsWith(pathEnd))
+        {
+            _reached.TrySetResult();
+            await _released.Task;
+        }
+        return await base.SendAsync(request, cancellationToken);
     }
 }

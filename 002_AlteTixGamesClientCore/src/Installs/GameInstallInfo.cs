@@ -16,13 +16,13 @@ public sealed partial class GameInstallInfo(int gameId, string slug, string titl
     [ObservableProperty] private string _title = title;
 
     /// <summary>
-    /// Every Can* flag, IsBusy, IsInstalled and ShowProgress is derived from Status, so a new flag
-    /// of that kind must be added to this list or bound controls will not refresh.
+    /// Every Can* flag, IsBusy, IsInstalled, ShowProgress and ProgressText is derived from Status, so
+    /// a new flag of that kind must be added to this list or bound controls will not refresh.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StatusText), nameof(IsBusy), nameof(IsInstalled),
         nameof(CanInstall), nameof(CanUpdate), nameof(CanPlay), nameof(CanPause), nameof(CanResume),
-        nameof(CanCancel), nameof(CanUninstall), nameof(CanRepair), nameof(ShowProgress))]
+        nameof(CanCancel), nameof(CanUninstall), nameof(CanRepair), nameof(ShowProgress), nameof(ProgressText))]
     private GameInstallStatus _status = GameInstallStatus.NotInstalled;
 
     /// <summary>

@@ -14,6 +14,7 @@ public sealed class GameLauncher
     private readonly PlatformApiClient _api;
     private readonly IGameProcessStarter _starter;
     private readonly System.Collections.Concurrent.ConcurrentDictionary<int, IGameProcess> _running = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, bool> _launching = new();
 
     public GameLauncher(PlatformApiClient api, IGameProcessStarter starter)
     {
@@ -35,72 +36,81 @@ public sealed class GameLauncher
     /// </returns>
     public async Task<string?> LaunchAsync(InstalledGame game, CancellationToken cancellationToken = default)
     {
-        // Checked before the server is asked, so a second click does not open a second session.
-        if (IsRunning(game.GameId))
+        // Checked, and the launch marked as under way, before the server is asked, so a second
+        // click, even one that comes while the first waits for the server, does not open a second
+        // session.
+        if (IsRunning(game.GameId) || !_launching.TryAdd(game.GameId, true))
         {
             return "The game is already running.";
         }
 
-        var executable = game.LaunchExecutable;
-        if (!File.Exists(executable))
-        {
-            return "The game's start program is missing. Use Verify files to repair the install.";
-        }
-
-        // Every launch is checked with the server.
-        LaunchResponse? launch;
         try
         {
-            launch = await _api.StartLaunchAsync(game.GameId, cancellationToken);
-        }
-        catch (HttpRequestException)
-        {
-            return "The server could not be reached, so the game cannot start right now.";
-        }
+            var executable = game.LaunchExecutable;
+            if (!File.Exists(executable))
+            {
+                return "The game's start program is missing. Use Verify files to repair the install.";
+            }
 
-        // A null response means the server refused this launch; no process is started.
-        if (launch is null)
-        {
-            return "This game is no longer available to play.";
-        }
+            // Every launch is checked with the server.
+            LaunchResponse? launch;
+            try
+            {
+                launch = await _api.StartLaunchAsync(game.GameId, cancellationToken);
+            }
+            catch (HttpRequestException)
+            {
+                return "The server could not be reached, so the game cannot start right now.";
+            }
 
-        // The proof of launch is handed over through the environment rather than
-        // on the command line, so it cannot be read from the process list.
-        var startInfo = new ProcessStartInfo(executable)
-        {
-            WorkingDirectory = Path.GetDirectoryName(executable),
-            UseShellExecute = false,
-        };
-        startInfo.Environment["ALTETIX_API_URL"] = _api.ServerAddress?.ToString() ?? string.Empty;
-        startInfo.Environment["ALTETIX_LAUNCH_TOKEN"] = launch.LaunchToken;
-        startInfo.Environment["ALTETIX_GAME_ID"] = game.GameId.ToString();
+            // A null response means the server refused this launch; no process is started.
+            if (launch is null)
+            {
+                return "This game is no longer available to play.";
+            }
 
-        // Files arrive through the manifest without a mode, so outside Windows the start program
-        // is made runnable for its owner before it starts.
-        if (!OperatingSystem.IsWindows())
-        {
-            File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
-        }
+            // The proof of launch is handed over through the environment rather than
+            // on the command line, so it cannot be read from the process list.
+            var startInfo = new ProcessStartInfo(executable)
+            {
+                WorkingDirectory = Path.GetDirectoryName(executable),
+                UseShellExecute = false,
+            };
+            startInfo.Environment["ALTETIX_API_URL"] = _api.ServerAddress?.ToString() ?? string.Empty;
+            startInfo.Environment["ALTETIX_LAUNCH_TOKEN"] = launch.LaunchToken;
+            startInfo.Environment["ALTETIX_GAME_ID"] = game.GameId.ToString();
 
-        IGameProcess process;
-        try
-        {
-            process = _starter.Start(startInfo);
-        }
-        catch (Exception e) when (e is Win32Exception or InvalidOperationException)
-        {
-            // The game never opened, so the session is ended right away.
-            await EndQuietlyAsync(launch.SessionId);
-            return "Windows could not start the game: " + e.Message;
-        }
+            // Files arrive through the manifest without a mode, so outside Windows the start program
+            // is made runnable for its owner before it starts.
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
+            }
 
-        // The entry is added before watching starts, so IsRunning is true for the whole time the
-        // game is open and WatchAsync's removal always finds it.
-        _running[game.GameId] = process;
-        // Not awaited: the launch returns as soon as the process starts, and the watch ends the
-        // session and raises GameExited later.
-        _ = WatchAsync(game.GameId, launch.SessionId, process);
-        return null;
+            IGameProcess process;
+            try
+            {
+                process = _starter.Start(startInfo);
+            }
+            catch (Exception e) when (e is Win32Exception or InvalidOperationException)
+            {
+                // The game never opened, so the session is ended right away.
+                await EndQuietlyAsync(launch.SessionId);
+                return "Windows could not start the game: " + e.Message;
+            }
+
+            // The entry is added before watching starts, so IsRunning is true for the whole time the
+            // game is open and WatchAsync's removal always finds it.
+            _running[game.GameId] = process;
+            // Not awaited: the launch returns as soon as the process starts, and the watch ends the
+            // session and raises GameExited later.
+            _ = WatchAsync(game.GameId, launch.SessionId, process);
+            return null;
+        }
+        finally
+        {
+            _launching.TryRemove(game.GameId, out _);
+        }
     }
 
     private async Task WatchAsync(int gameId, string sessionId, IGameProcess process)
@@ -108,6 +118,12 @@ public sealed class GameLauncher
         try
         {
             await process.WaitForExitAsync(CancellationToken.None);
+        }
+        catch (Exception e)
+        {
+            // The game is no longer watched; its session is still ended and GameExited still
+            // raised below.
+            Trace.TraceError($"Watching game {gameId} failed: {e}");
         }
         finally
         {
@@ -136,10 +152,11 @@ public sealed class GameLauncher
         {
             try
             {
-                // Only HttpRequestException is retried; any other exception goes to the caller.
+                // Any failure is retried, a timed-out request too, so the caller always gets a
+                // result and GameExited is always raised.
                 return await _api.EndSessionAsync(sessionId);
             }
-            catch (HttpRequestException)
+            catch (Exception)
             {
                 await Task.Delay(TimeSpan.FromSeconds(attempt * 2));
             }

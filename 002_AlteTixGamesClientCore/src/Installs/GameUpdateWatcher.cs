@@ -33,9 +33,10 @@ public sealed class GameUpdateWatcher
             var library = await _api.GetLibraryAsync(cancellationToken);
             _installs.RefreshFromLibrary(library);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        catch (Exception)
         {
-            // Tried again at the next interval.
+            // Any failure, a network error, bad data or a failed refresh, is tried again at the
+            // next interval; an exception here would end the background loop for good.
         }
     }
 

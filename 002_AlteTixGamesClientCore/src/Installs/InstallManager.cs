@@ -26,6 +26,7 @@ public sealed class InstallManager
     private readonly List<QueuedJob> _queue = new();
     private readonly SemaphoreSlim _signal = new(0);
     private readonly object _gate = new();
+    private readonly object _saveGate = new();
     private CancellationTokenSource? _currentJob;
     private int? _currentGameId;
     private Task? _worker;
@@ -264,7 +265,18 @@ public sealed class InstallManager
             // take. The inner loop drains every runnable job, so extra releases only cost an empty
             // check.
             while (TryTakeNext(out var job, out var cancellation))
-                await RunJobAsync(job, cancellation);
+            {
+                // A failed save or a throwing InstallCompleted handler must not end the worker, or
+                // no install would run again.
+                try
+                {
+                    await RunJobAsync(job, cancellation);
+                }
+                catch (Exception e)
+                {
+                    Trace.TraceError($"Install of game {job.GameId} failed after it ran: {e}");
+                }
+            }
         }
     }
 
@@ -406,12 +418,17 @@ public sealed class InstallManager
     private void SaveQueue()
     {
         List<QueuedJob> snapshot;
-        // The queue is copied under the lock and written to disk outside it. The `with` copy
-        // carries Paused along, so later changes to the flag cannot touch the copy being
-        // serialized.
-        lock (_gate) snapshot = _queue.Select(j => j with { }).ToList();
-        Directory.CreateDirectory(Path.GetDirectoryName(_queueFile)!);
-        File.WriteAllText(_queueFile, JsonSerializer.Serialize(snapshot));
+        // Saves run one at a time, each writing the copy it took, so two threads never write the
+        // file at once and an older copy never overwrites a newer one.
+        lock (_saveGate)
+        {
+            // The queue is copied under _gate and written to disk outside it. The `with` copy
+            // carries Paused along, so later changes to the flag cannot touch the copy being
+            // serialized.
+            lock (_gate) snapshot = _queue.Select(j => j with { }).ToList();
+            Directory.CreateDirectory(Path.GetDirectoryName(_queueFile)!);
+            File.WriteAllText(_queueFile, JsonSerializer.Serialize(snapshot));
+        }
     }
 
     private IReadOnlyList<QueuedJob> LoadQueue()
@@ -424,7 +441,7 @@ public sealed class InstallManager
                 ? JsonSerializer.Deserialize<List<QueuedJob>>(File.ReadAllText(_queueFile)) ?? []
                 : [];
         }
-        catch (Exception e) when (e is JsonException or IOException)
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
         {
             return [];
         }

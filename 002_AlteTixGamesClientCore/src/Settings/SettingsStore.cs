@@ -25,7 +25,7 @@ public sealed class SettingsStore
                 ? JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(path), Options) ?? new ClientSettings()
                 : new ClientSettings();
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { return new ClientSettings(); }
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return new ClientSettings(); }
     }
 
     public void Save(ClientSettings settings)

@@ -84,7 +84,10 @@ public sealed partial class GameDetailsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            AchievementsNote = "Achievements could not be loaded.";
+            if (_slug == slug)
+            {
+                AchievementsNote = "Achievements could not be loaded.";
+            }
             return;
         }
 
@@ -140,6 +143,13 @@ public sealed partial class GameDetailsViewModel : ObservableObject
         try
         {
             var details = await api.GetGameAsync(slug);
+            // Checked before anything is assigned, so an older request that finishes last never
+            // overwrites the game opened since.
+            if (_slug != slug)
+            {
+                return;
+            }
+
             Game = details;
             if (Game is null)
             {
@@ -157,11 +167,17 @@ public sealed partial class GameDetailsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            ErrorMessage = "The game could not be loaded. Check your connection and try again.";
+            if (_slug == slug)
+            {
+                ErrorMessage = "The game could not be loaded. Check your connection and try again.";
+            }
         }
         finally
         {
-            IsLoading = false;
+            if (_slug == slug)
+            {
+                IsLoading = false;
+            }
         }
 
         // Stops when loading failed or another game was opened during the request; in both cases
@@ -171,9 +187,17 @@ public sealed partial class GameDetailsViewModel : ObservableObject
             return; // the user may have navigated to another game
         }
 
-        CoverPath = await images.GetAsync(Game.CoverUrl);
-        await LoadAchievementsAsync(Game.Id, slug);
-        foreach (var url in Game.ScreenshotUrls)
+        // Game is kept here, because a load opened meanwhile clears it or replaces it.
+        var game = Game;
+        var cover = await images.GetAsync(game.CoverUrl);
+        if (_slug != slug)
+        {
+            return;
+        }
+
+        CoverPath = cover;
+        await LoadAchievementsAsync(game.Id, slug);
+        foreach (var url in game.ScreenshotUrls)
         {
             var path = await images.GetAsync(url);
             // The slug is checked after every await, because the user can switch games between

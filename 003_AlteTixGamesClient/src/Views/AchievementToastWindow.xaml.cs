@@ -51,7 +51,7 @@ public partial class AchievementToastWindow
                 // place.
                 TrophyIcon.Visibility = System.Windows.Visibility.Collapsed;
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or FileFormatException)
             {
                 // Decoding failed (corrupt/empty file, missing file) -- keep the vector
                 // fallback instead of a broken/empty image control.
