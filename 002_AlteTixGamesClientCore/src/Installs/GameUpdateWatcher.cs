@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Threading;
 
 namespace AlteTix.Games.Client.Core.Installs;
