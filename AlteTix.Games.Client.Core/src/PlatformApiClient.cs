@@ -35,7 +35,7 @@ public sealed class PlatformApiClient
     {
         try
         {
-            using HttpResponseMessage response = await this.http.GetAsync( new Uri( "/health", UriKind.Relative ), cancellationToken );
+            using HttpResponseMessage response = await this.http.GetAsync( new Uri( ApiRoutes.Health, UriKind.Relative ), cancellationToken );
             // The body is read whatever the status code, so a non-success answer still goes to the
             // parser rather than throwing here.
             string body = await response.Content.ReadAsStringAsync( cancellationToken );
@@ -59,7 +59,7 @@ public sealed class PlatformApiClient
     /// </summary>
     public async Task<IReadOnlyList<LibraryItem>> GetLibraryAsync( CancellationToken cancellationToken = default )
     {
-        return await this.http.GetFromJsonAsync<List<LibraryItem>>( "/api/v1/library", cancellationToken ) ?? [ ];
+        return await this.http.GetFromJsonAsync<List<LibraryItem>>( ApiRoutes.Library, cancellationToken ) ?? [ ];
     }
 
     /// <summary>
@@ -141,13 +141,13 @@ public sealed class PlatformApiClient
     ///     Your friends, who asked you, who you asked — one round trip for all three lists.
     /// </summary>
     public async Task<FriendsResponse> GetFriendsAsync( CancellationToken cancellationToken = default )
-        => await this.http.GetFromJsonAsync<FriendsResponse>( "/api/v1/friends", cancellationToken ) ?? new FriendsResponse( [ ], [ ], [ ] );
+        => await this.http.GetFromJsonAsync<FriendsResponse>( ApiRoutes.Friends, cancellationToken ) ?? new FriendsResponse( [ ], [ ], [ ] );
 
     /// <summary>
     ///     Asks another player to be friends.
     /// </summary>
     public Task<FriendActionResult> SendFriendRequestAsync( string displayName, CancellationToken cancellationToken = default )
-        => FriendActionAsync( this.http.PostAsJsonAsync( "/api/v1/friends/requests", new SendFriendRequest( displayName ), cancellationToken ), cancellationToken );
+        => FriendActionAsync( this.http.PostAsJsonAsync( ApiRoutes.FriendRequests, new SendFriendRequest( displayName ), cancellationToken ), cancellationToken );
 
     public Task<FriendActionResult> AcceptFriendAsync( string userId, CancellationToken cancellationToken = default )
         => FriendActionAsync( this.http.PostAsync( ApiRoutes.AcceptFriend( userId ), content: null, cancellationToken ), cancellationToken );

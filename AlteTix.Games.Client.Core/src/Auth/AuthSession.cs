@@ -100,7 +100,7 @@ public sealed class AuthSession
         try
         {
             response = await _authHttp.PostAsJsonAsync(
-                "/api/auth/login", new LoginRequest(email, password, twoFactorCode), cancellationToken);
+                ApiRoutes.Login, new LoginRequest(email, password, twoFactorCode), cancellationToken);
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException
                                           && !cancellationToken.IsCancellationRequested)
@@ -120,10 +120,10 @@ public sealed class AuthSession
                 // or one that is not JSON, gives null and maps to WrongCredentials.
                 var status = detail switch
                 {
-                    "LockedOut"        => SignInStatus.LockedOut,
-                    "NotAllowed"       => SignInStatus.EmailNotConfirmed,
-                    "RequiresTwoFactor" => SignInStatus.TwoFactorRequired,
-                    _                  => SignInStatus.WrongCredentials,
+                    LoginFailureReasons.LockedOut         => SignInStatus.LockedOut,
+                    LoginFailureReasons.NotAllowed        => SignInStatus.EmailNotConfirmed,
+                    LoginFailureReasons.RequiresTwoFactor => SignInStatus.TwoFactorRequired,
+                    _                                     => SignInStatus.WrongCredentials,
                 };
 
                 return new SignInResult(status);
@@ -212,7 +212,7 @@ public sealed class AuthSession
             try
             {
                 response = await _authHttp.PostAsJsonAsync(
-                    "/api/auth/refresh", new RefreshRequest(refreshToken), cancellationToken);
+                    ApiRoutes.Refresh, new RefreshRequest(refreshToken), cancellationToken);
             }
             catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException
                                               && !cancellationToken.IsCancellationRequested)
@@ -299,7 +299,7 @@ public sealed class AuthSession
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/me");
+            using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoutes.Me);
             // The bearer header is set by hand, because this client has no handler that would add
             // it. This method relies on AcceptTokensAsync having just set _accessToken.
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);

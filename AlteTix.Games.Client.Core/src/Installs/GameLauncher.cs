@@ -76,9 +76,9 @@ public sealed class GameLauncher
                 WorkingDirectory = Path.GetDirectoryName(executable),
                 UseShellExecute = false,
             };
-            startInfo.Environment["ALTETIX_API_URL"] = _api.ServerAddress?.ToString() ?? string.Empty;
-            startInfo.Environment["ALTETIX_LAUNCH_TOKEN"] = launch.LaunchToken;
-            startInfo.Environment["ALTETIX_GAME_ID"] = game.GameId.ToString();
+            startInfo.Environment[LaunchEnvironment.ApiUrl] = _api.ServerAddress?.ToString() ?? string.Empty;
+            startInfo.Environment[LaunchEnvironment.LaunchToken] = launch.LaunchToken;
+            startInfo.Environment[LaunchEnvironment.GameId] = game.GameId.ToString();
 
             // Files arrive through the manifest without a mode, so outside Windows the start program
             // is made runnable for its owner before it starts.

@@ -75,9 +75,9 @@ public sealed class NotificationListener : IAsyncDisposable
                 .WithAutomaticReconnect(new ForeverRetryPolicy())
                 .Build();
 
-            connection.On<AchievementUnlockedNotice>("AchievementUnlocked", n => AchievementUnlocked?.Invoke(this, n));
-            connection.On<PresenceChangedNotice>("PresenceChanged", n => PresenceChanged?.Invoke(this, n));
-            connection.On("FriendsChanged", () => FriendsChanged?.Invoke(this, EventArgs.Empty));
+            connection.On<AchievementUnlockedNotice>(NotificationHub.AchievementUnlocked, n => AchievementUnlocked?.Invoke(this, n));
+            connection.On<PresenceChangedNotice>(NotificationHub.PresenceChanged, n => PresenceChanged?.Invoke(this, n));
+            connection.On(NotificationHub.FriendsChanged, () => FriendsChanged?.Invoke(this, EventArgs.Empty));
             // Reconnected fires only after automatic recovery; first starts and restarts after
             // Closed raise Connected from ConnectLoopAsync instead.
             connection.Reconnected += _ =>
