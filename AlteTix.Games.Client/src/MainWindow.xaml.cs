@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 using System.Windows;
 using AlteTix.Games.Client.Core.Auth;

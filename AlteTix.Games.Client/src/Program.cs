@@ -184,8 +184,7 @@ public static class Program
 
         // Started with the minimized argument rather than opened deliberately by the user:
         // the window is not shown, only its handle is created, and update checks begin.
-        var startedMinimized = args.Contains("--minimized");
-        if (startedMinimized)
+        if (args.Contains("--minimized"))
         {
             // Creating the handle without showing the window lets it receive messages, such as a
             // second launch raising it, while hidden.

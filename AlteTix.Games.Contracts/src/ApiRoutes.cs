@@ -1,5 +1,3 @@
-using System;
-
 namespace AlteTix.Games.Contracts
 {
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using AlteTix.Games.Contracts;
 
@@ -115,13 +117,13 @@ public sealed class BlobDownloader
         using var request = new HttpRequestMessage(HttpMethod.Get, ApiRoutes.Blob(blob.Sha256));
         if (existing > 0)
         {
-            request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(existing, null);
+            request.Headers.Range = new RangeHeaderValue(existing, null);
         }
 
         using HttpResponseMessage response = await http.SendAsync(
             request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
         {
             throw new FileNotFoundException($"The server no longer offers {blob.Path}. The game may have been updated or withdrawn.");
         }
@@ -130,7 +132,7 @@ public sealed class BlobDownloader
 
         // Appending is correct only on 206; a 200 reply to a ranged request carries the whole file
         // from byte zero.
-        bool resuming = existing > 0 && response.StatusCode == System.Net.HttpStatusCode.PartialContent;
+        bool resuming = existing > 0 && response.StatusCode == HttpStatusCode.PartialContent;
         if (!resuming && existing > 0)
         {
             // The server ignored the Range header and is sending the whole file again.

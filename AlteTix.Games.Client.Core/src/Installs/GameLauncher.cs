@@ -1,7 +1,6 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using AlteTix.Games.Contracts;
 
 namespace AlteTix.Games.Client.Core.Installs;
@@ -13,8 +12,8 @@ public sealed class GameLauncher
 {
     private readonly PlatformApiClient _api;
     private readonly IGameProcessStarter _starter;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, IGameProcess> _running = new();
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, bool> _launching = new();
+    private readonly ConcurrentDictionary<int, IGameProcess> _running = new();
+    private readonly ConcurrentDictionary<int, bool> _launching = new();
 
     public GameLauncher(PlatformApiClient api, IGameProcessStarter starter)
     {

@@ -1,5 +1,3 @@
-using System.Threading;
-
 namespace AlteTix.Games.Client.Core.Installs;
 
 /// <summary>

@@ -1,12 +1,14 @@
+using System.Diagnostics;
+
 namespace AlteTix.Games.Client.Core.Installs;
 
 /// <summary>
 /// A game process that has been started.
 ///
 /// <para>
-/// What stays open after <see cref="System.Diagnostics.Process.Start()"/> returns is the
+/// What stays open after <see cref="Process.Start()"/> returns is the
 /// operating-system handle, not managed memory, and the .NET guidance is to dispose of a
-/// <see cref="System.Diagnostics.Process"/> you are done with rather than wait for the
+/// <see cref="Process"/> you are done with rather than wait for the
 /// garbage collector. <see cref="IDisposable.Dispose"/> releases it.
 /// </para>
 /// </summary>
@@ -31,5 +33,5 @@ public interface IGameProcessStarter
     /// game keeps running after this call returns.
     /// </summary>
     /// <returns>The running process, or <see langword="null"/> when it could not be started.</returns>
-    IGameProcess? Start(System.Diagnostics.ProcessStartInfo startInfo);
+    IGameProcess? Start(ProcessStartInfo startInfo);
 }

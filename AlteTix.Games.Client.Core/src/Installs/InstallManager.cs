@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using System.Text.Json;
 using AlteTix.Games.Client.Core.Settings;
 using AlteTix.Games.Contracts;

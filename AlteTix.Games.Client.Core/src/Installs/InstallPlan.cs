@@ -1,9 +1,3 @@
-using System;
-using System.CodeDom.Compiler;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using AlteTix.Games.Contracts;
 
 namespace AlteTix.Games.Client.Core.Installs;

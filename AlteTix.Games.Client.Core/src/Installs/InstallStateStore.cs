@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 
 namespace AlteTix.Games.Client.Core.Installs;
@@ -82,7 +78,7 @@ public sealed class InstallStateStore
     {
         Directory.CreateDirectory(_folder);
         // Round-trip "O" format keeps the timestamp parseable back to the same UTC instant.
-        File.WriteAllText(PendingPath(gameId), System.DateTime.UtcNow.ToString("O"));
+        File.WriteAllText(PendingPath(gameId), DateTime.UtcNow.ToString("O"));
     }
 
     public void ClearPending(int gameId) => File.Delete(PendingPath(gameId));

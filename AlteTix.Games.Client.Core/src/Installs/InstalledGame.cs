@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using AlteTix.Games.Contracts;
 
 namespace AlteTix.Games.Client.Core.Installs;

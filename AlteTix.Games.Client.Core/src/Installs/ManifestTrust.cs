@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -69,7 +67,7 @@ public sealed partial class ManifestTrust
         if (manifest.Files.Count == 0)
             return (null, "The release contains no files.");
 
-        var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (ManifestFile file in manifest.Files)
         {
             // Duplicates are refused case-insensitively, matching how the planner and state keys

@@ -1,4 +1,5 @@
 using AlteTix.Games.Contracts;
+using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace AlteTix.Games.Client.Core.Notifications;
@@ -10,7 +11,7 @@ public sealed class NotificationListener : IAsyncDisposable
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly Uri serverAddress;
     private readonly Func<Task<string?>> accessToken;
-    private readonly Action<Microsoft.AspNetCore.Http.Connections.Client.HttpConnectionOptions>? configure;
+    private readonly Action<HttpConnectionOptions>? configure;
 
     private static readonly TimeSpan[] RetryDelays =
     [
@@ -20,7 +21,7 @@ public sealed class NotificationListener : IAsyncDisposable
 
     public NotificationListener(Uri serverAddress,
         Func<Task<string?>> accessToken,
-        Action<Microsoft.AspNetCore.Http.Connections.Client.HttpConnectionOptions>? configure = null)
+        Action<HttpConnectionOptions>? configure = null)
     {
         this.serverAddress = serverAddress;
         this.accessToken = accessToken;

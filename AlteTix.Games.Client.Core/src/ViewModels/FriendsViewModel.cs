@@ -122,8 +122,7 @@ public sealed partial class FriendsViewModel : ObservableObject
         // The trimmed name is captured before the await, so editing the box during the call does
         // not change who receives the request.
         var target = NewFriendName.Trim();
-        var succeeded = await RunAsync(() => _api.SendFriendRequestAsync(target));
-        if (succeeded)
+        if (await RunAsync(() => _api.SendFriendRequestAsync(target)))
         {
             // Clearing the name also disables SendRequestCommand through CanSend. On failure the
             // text is kept so the user can correct it.
@@ -141,9 +140,8 @@ public sealed partial class FriendsViewModel : ObservableObject
     private async Task RemoveAsync(FriendItem item)
     {
         // Nothing is sent unless the user confirms.
-        var confirmed = await _navigator.ConfirmAsync(
-            "Remove friend", $"Remove {item.DisplayName} from your friends?", "Remove");
-        if (confirmed)
+        if (await _navigator.ConfirmAsync(
+                "Remove friend", $"Remove {item.DisplayName} from your friends?", "Remove"))
         {
             await RunAsync(() => _api.RemoveFriendAsync(item.UserId));
         }

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using AlteTix.Games.Client.Core.Installs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -13,11 +14,11 @@ public sealed partial class LibraryViewModel : ObservableObject
     private PlatformApiClient api;
     private ImageCache images;
     private IClientNavigator navigator;
-    private Installs.InstallManager installs;
+    private InstallManager installs;
     private List<LibraryGameItem> _all = new();
 
     public LibraryViewModel(PlatformApiClient api, ImageCache images, IClientNavigator navigator,
-        Installs.InstallManager installs)
+        InstallManager installs)
     {
         this.api = api;
         this.images = images;
@@ -25,7 +26,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         this.installs = installs;
     }
 
-    public System.Collections.ObjectModel.ObservableCollection<LibraryGameItem> Games { get; } = new();
+    public ObservableCollection<LibraryGameItem> Games { get; } = new();
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowEmpty), nameof(ShowNoMatches))]
     public partial bool IsLoading { get; set; }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 
 using AlteTix.Games.Contracts;
 
@@ -49,7 +50,7 @@ public partial class AchievementToastWindow
                 IconImage.Source = image;
                 // Only hidden after EndInit succeeds, so a failed decode leaves the trophy in
                 // place.
-                TrophyIcon.Visibility = System.Windows.Visibility.Collapsed;
+                TrophyIcon.Visibility = Visibility.Collapsed;
             }
             catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or FileFormatException)
             {
@@ -79,7 +80,7 @@ public partial class AchievementToastWindow
 
         // One timer per toast, so each fades on its own schedule; Close runs only after the 400 ms
         // fade ends.
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = VisibleFor };
+        var timer = new DispatcherTimer { Interval = VisibleFor };
         timer.Tick += (_, _) =>
         {
             timer.Stop();

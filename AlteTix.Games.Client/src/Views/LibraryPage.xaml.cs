@@ -1,5 +1,3 @@
-using System.Windows;
-
 using AlteTix.Games.Client.Core.ViewModels;
 
 namespace AlteTix.Games.Client.Views;

@@ -9,7 +9,6 @@ public partial class SignInPage : Page
     private readonly SignInViewModel _viewModel;
 
     public SignInPage(SignInViewModel viewModel)
-        : base()
     {
         // The data context is set before InitializeComponent so bindings resolve against the view
         // model from the start.
