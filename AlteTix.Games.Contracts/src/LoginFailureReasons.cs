@@ -1,7 +1,7 @@
 namespace AlteTix.Games.Contracts;
 
 /// <summary>
-/// Why a <c>/connect</c> login was refused. Stable strings, because the desktop hub
+/// Why a login at <see cref="ApiRoutes.Login"/> was refused. Stable strings, because the desktop hub
 /// branches on them rather than scraping message text.
 /// </summary>
 public static class LoginFailureReasons

@@ -1,8 +1,6 @@
 namespace AlteTix.Games.Contracts
 {
-    // ── Achievements SDK ──────────────────────────────────────────────
-
-    /// <summary>Response from a single hit / progress API call.</summary>
+    /// <summary>Response from a single unlock or progress call of the SDK API.</summary>
     public sealed record SdkUnlockResponse(
         string ApiName,
         bool Unlocked,

@@ -9,7 +9,7 @@ namespace AlteTix.Games.Client.Core.ViewModels;
 /// </summary>
 public sealed partial class FriendItem : ObservableObject
 {
-    public FriendItem( string userId, string displayName, string avatarUrl )
+    public FriendItem( string userId, string displayName, string? avatarUrl )
     {
         this.UserId = userId;
         this.DisplayName = displayName;
