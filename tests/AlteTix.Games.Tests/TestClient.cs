@@ -11,7 +11,7 @@ using AlteTix.Games.PlatformServer;
 namespace AlteTix.Games.Tests;
 
 /// <summary>
-/// The stand-in server started in-process, and Core's classes joined to it the way 003's
+/// The stand-in server started in-process, and Core's classes joined to it the way the client's
 /// Program.cs joins them, with temporary folders.
 /// </summary>
 public sealed class TestClient : IAsyncDisposable

@@ -3,7 +3,7 @@ using AlteTix.Games.Contracts;
 namespace AlteTix.Games.Client.Core.Installs;
 
 /// <summary>
-/// Puts an installed game on match with the published release: downloads what
+/// Brings an installed game in line with the published release: downloads what
 /// is new or changed, writes the new files into a staging folder first and
 /// only moves them into the live folder once staging is complete.
 /// </summary>
